@@ -3,12 +3,12 @@ using Torvelia.Protocol;
 namespace Torvelia.Engine.Analysis;
 
 /// <summary>
-/// One finding; Fix stays null when no suggested change is given.
+/// One finding; ActionId stays null when no suggested change is given.
 /// </summary>
 public sealed record CodeSmell(
     string Id,
     string Title,
-    string Message,
+    string Detail,
     Span Span,
     string Severity,
-    string? Fix = null);
+    string? ActionId = null);

@@ -127,9 +127,10 @@ public static class AddInjectedDependency
 
         // ---- planning
         string indent = style.Indent, eol = style.Eol;
-        // Members are written two indent levels deep, and constructor parameters and body
-        // statements three levels deep.
-        string closeIndent = indent + indent;
+        // Members are written one indent level deeper than the class, and constructor parameters
+        // and body statements two levels deeper.
+        int classLine = text.LastIndexOf('\n', Math.Max(0, cls.SpanStart - 1)) + 1;
+        string closeIndent = text[classLine..cls.SpanStart] + indent;
         var ops = new List<EditOp>();
 
         if (!string.IsNullOrWhiteSpace(serviceNamespace))

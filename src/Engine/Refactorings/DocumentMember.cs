@@ -48,13 +48,13 @@ public static class DocumentMember
             warnings.Add(new PlanWarning("The wording was copied verbatim from the interface. That is deliberate — these repos disable SA1625 so the contract and the implementation can read identically."));
 
         // The edit is inserted at SpanStart, which is after the member's existing indentation. The
-        // trailing indent in Text restores that indentation on the member line after the last Eol.
-        var inserted = string.Join(string.Empty, body.Select(l => indent + l + style.Eol));
+        // indent after each Eol starts the next line, and after the last restores the member line.
+        var inserted = string.Join(string.Empty, body.Select(l => l + style.Eol + indent));
         var edit = new EditOp
         {
             Op = "replace", Uri = uri,
             Span = new Span(member.SpanStart, member.SpanStart),
-            Text = inserted + indent,
+            Text = inserted,
             Reason = "add XML documentation",
         };
 
@@ -162,7 +162,7 @@ public static class DocumentMember
         Indent = config.Indent.Unit,
         Eol = text.Contains("\r\n", StringComparison.Ordinal) ? "\r\n" : "\n",
         ThisPrefix = config.MemberAccess.ThisPrefix,
-        UnderscoreFields = config.MemberAccess.FieldNaming == "underscoreCamelCase",
+        UnderscoreFields = config.MemberAccess.FieldNaming == "_camelCase",
         DocumentsFields = config.XmlDocs.DocumentPrivateFields,
         MultiLineConstructor = false,
     };

@@ -107,15 +107,15 @@ public static class NormalizeConfigureAwait
         return new RefactorPlan(
             Id,
             $"Add ConfigureAwait(false) to {ops.Count} await{(ops.Count == 1 ? string.Empty : "s")}",
-            Applicability: "availableWithWarnings",
-            RiskTier: 0,
-            ConfidenceScope: "sameFile",
+            Availability: "availableWithWarnings",
+            Tier: 0,
+            Scope: "sameFile",
             Preconditions: preconditions,
             Ops: ops,
             Warnings: warnings,
             Snapshots: [snapshot],
-            TotalApplied: ops.Count,
-            Matches: [new EditLocation(uri, ops[0].Span)]);
+            PredictedChangedLines: ops.Count,
+            Reveal: [new EditLocation(uri, ops[0].Span)]);
     }
 
     /// <summary>Descending offset order so an earlier insertion never moves a later one.</summary>
@@ -160,6 +160,6 @@ public static class NormalizeConfigureAwait
         List<PreconditionResult> preconditions,
         List<PlanWarning> warnings,
         FileSnapshot snapshot) =>
-        new(Id, "Normalize ConfigureAwait", Applicability: "unavailable", RiskTier: 0, ConfidenceScope: "sameFile",
+        new(Id, "Normalize ConfigureAwait", Availability: "unavailable", Tier: 0, Scope: "sameFile",
             Preconditions: preconditions, Ops: [], Warnings: warnings, Snapshots: [snapshot]);
 }

@@ -1,6 +1,7 @@
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
+using Torvelia.Engine.Conventions;
 using Torvelia.Engine.Tier1;
 using Torvelia.Protocol;
 
@@ -95,7 +96,7 @@ public static class RegisterInDi
         {
             pre.Add(new PreconditionResult("manualRegistration",
                 "The solution registers services explicitly",
-                Available: false,
+                Passed: false,
                 $"This solution registers services by scanning assemblies ({Path.GetFileName(sites.ScanningEvidence)}), " +
                     $"so {implementationType} is already picked up automatically. Adding a line here would be noise.",
                 null));
@@ -189,10 +190,10 @@ public static class RegisterInDi
         }
 
         return new RefactorPlan(Id, $"Register {serviceType} in {method.Name}",
-            warnings.Count > 0 ? "availableWithWarnings" : "available", Version: 1, RequiredCapability: "multiFile",
-            Preconditions: pre, Edits: edits, Warnings: warnings,
-            Snapshots: new[] { snapshot }, ExpectedTotalEdits: edits.Count,
-            AffectedRegions: new[]
+            warnings.Count > 0 ? "availableWithWarnings" : "available", Tier: 1, Scope: "multiFile",
+            Preconditions: pre, Ops: edits, Warnings: warnings,
+            Snapshots: new[] { snapshot }, PredictedChangedLines: edits.Count,
+            Reveal: new[]
             {
                 new EditLocation(fileUri, new Span(method.InsertAfter, method.InsertAfter)),
             });

@@ -5,17 +5,6 @@ using Microsoft.CodeAnalysis.CSharp.Syntax;
 
 namespace Torvelia.Engine.Tier1;
 
-/// <summary>Purely syntactic kind of a type declaration.</summary>
-public enum TypeKind { Class, Interface, Struct, Record, Other }
-
-/// <summary>A type declaration found in a source file (no semantics involved).</summary>
-public sealed record TypeDeclarationRecord(
-    string Name,
-    string Namespace,
-    string FilePath,
-    TypeKind Kind,
-    IReadOnlyList<string> BaseTypes);
-
 /// <summary>
 /// Index of every type declaration under a directory. Parsing is the only external input;
 /// no Roslyn Workspace, no compilation.

@@ -4,25 +4,6 @@ using Microsoft.CodeAnalysis.CSharp.Syntax;
 
 namespace Torvelia.Engine.Tier1;
 
-/// <summary>One <c>services.AddScoped&lt;I, Concrete&gt;()</c>-style registration inside a static registration method (syntactic only).</summary>
-public sealed record Registration(
-    string InterfaceTypeArgument,
-    string ImplementationTypeArgument,
-    string MethodKind,
-    int StatementEnd);
-
-/// <summary>A static method whose first parameter is an <c>IServiceCollection</c>, with its registrations.</summary>
-public sealed record RegistrationMethod(
-    string Name,
-    string FilePath,
-    string ServiceCollectionParameterName,
-    IReadOnlyList<Registration> Registrations,
-    int InsertOffset,
-    IReadOnlyList<UsingRecord> ExistingUsings);
-
-/// <summary>A syntactically-present using directive (offset + text, no Roslyn model).</summary>
-public sealed record UsingRecord(string Name, int StatementStart, int StatementEnd);
-
 /// <summary>
 /// Discovers DI registration sites. Also reports whether the scanned tree uses assembly
 /// scanning (<c>RegisterAssemblyTypes</c>/<c>AsImplementedInterfaces</c>/<c>Scan(</c>) as a conflicting
@@ -107,7 +88,7 @@ public sealed class DiRegistrationSites
                     file,
                     first.Identifier.Text,
                     registrations,
-                    InsertOffset: LastRegistrationEnd(method),
+                    InsertAfter: LastRegistrationEnd(method),
                     ExistingUsings(root)));
             }
         }
@@ -175,9 +156,9 @@ public sealed class DiRegistrationSites
                 continue;
             }
             result.Add(new Registration(
-                InterfaceTypeArgument: arguments[0].ToString(),
-                ImplementationTypeArgument: arguments[1].ToString(),
-                MethodKind: callName,
+                ServiceType: arguments[0].ToString(),
+                ImplementationType: arguments[1].ToString(),
+                Lifetime: callName,
                 StatementEnd: Statement(invocation)?.Span.End ?? invocation.Span.End));
         }
         return result;

@@ -11,18 +11,3 @@ public sealed record TypeDeclarationRecord(
     string FilePath,
     TypeKind Kind,
     IReadOnlyList<string> BaseTypes);
-
-/// <summary>
-/// The kind of type declaration.
-/// </summary>
-public enum TypeKind
-{
-    /// <summary>
-    /// Class is the zero value, so a default TypeKind reads as Class.
-    /// </summary>
-    Class,
-    Interface,
-    Struct,
-    Enum,
-    Record
-}
