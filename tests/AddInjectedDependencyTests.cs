@@ -47,11 +47,11 @@ public class AddInjectedDependencyTests
             """, Plans.Apply(plan, Uri, text));
     }
 
-    public static TheoryData<string, string, string, CsharpConventions> Styles => new()
+    public static TheoryData<string, string, string, string, CsharpConventions> Styles => new()
     {
         {
             // Documented fields assigned with this., a documented constructor, a file-scoped
-            // namespace, and a namespace the file already sits in.
+            // namespace, a generic service type and a namespace the file already sits in.
             """
             namespace App.Services;
 
@@ -68,6 +68,7 @@ public class AddInjectedDependencyTests
                 }
             }
             """,
+            "IRepository<Order>",
             "App",
             """
             namespace App.Services;
@@ -76,16 +77,16 @@ public class AddInjectedDependencyTests
             {
                 /// <summary>The clock.</summary>
                 private readonly IClock clock;
-                /// <summary>The order repository.</summary>
-                private readonly IOrderRepository orderRepository;
+                /// <summary>The repository.</summary>
+                private readonly IRepository<Order> repository;
 
                 /// <summary>Creates it.</summary>
                 /// <param name="clock">The clock.</param>
-                /// <param name="orderRepository">The order repository.</param>
-                public OrderService(IClock clock, IOrderRepository orderRepository)
+                /// <param name="repository">The repository.</param>
+                public OrderService(IClock clock, IRepository<Order> repository)
                 {
                     this.clock = clock;
-                    this.orderRepository = orderRepository;
+                    this.repository = repository;
                 }
             }
             """,
@@ -96,6 +97,7 @@ public class AddInjectedDependencyTests
             // settings decide the naming) and a file that has other usings.
             "using System;\r\n\r\nnamespace App.Services\r\n{\r\n\tpublic class OrderService\r\n\t{\r\n"
                 + "\t\tpublic OrderService(\r\n\t\t\tIClock clock,\r\n\t\t\tILogger<OrderService> logger)\r\n\t\t{\r\n\t\t}\r\n\t}\r\n}\r\n",
+            "IOrderRepository",
             "App.Data",
             "using System;\r\nusing App.Data;\r\n\r\nnamespace App.Services\r\n{\r\n\tpublic class OrderService\r\n\t{\r\n"
                 + "\r\n\t\tprivate readonly IOrderRepository _orderRepository;\r\n"
@@ -111,9 +113,9 @@ public class AddInjectedDependencyTests
 
     [Theory]
     [MemberData(nameof(Styles))]
-    public void Follows_the_class_style(string text, string serviceNamespace, string expected, CsharpConventions config)
+    public void Follows_the_class_style(string text, string serviceType, string serviceNamespace, string expected, CsharpConventions config)
     {
-        var plan = AddInjectedDependency.Execute(Uri, text, 1, text.IndexOf("OrderService("), "IOrderRepository", serviceNamespace, null, config);
+        var plan = AddInjectedDependency.Execute(Uri, text, 1, text.IndexOf("OrderService("), serviceType, serviceNamespace, null, config);
 
         Assert.Equal(expected, Plans.Apply(plan, Uri, text));
     }

@@ -154,7 +154,7 @@ public static class AddInjectedDependency
         // When no documentation is supplied, the text falls back to something like "The order
         // repository." The same text is used for both the field summary and the <param> tag.
         string doc = string.IsNullOrWhiteSpace(documentation)
-            ? "The " + Humanise(serviceType) + "." : documentation!;
+            ? "The " + Humanise(serviceType.Split('<')[0].Split('.')[^1]) + "." : documentation!;
 
         var fieldText = new StringBuilder();
         // The field text starts with eol because the insertion point sits before the existing line
