@@ -71,6 +71,20 @@ public class ExtractInterfaceTests
         Assert.Contains("public class Widget : Base, IRunner\r\n", Plans.Apply(plan, uri, text));
     }
 
+    [Fact]
+    public void Carries_the_usings_type_parameters_and_public_accessors_of_a_global_class_with_a_primary_constructor()
+    {
+        using var ws = new Workspace();
+        const string text = "using System.Collections.Generic;\n\npublic class Cache<T>(int size) where T : class\n{\n    public IList<T> Items { get; internal set; }\n}\n";
+        var uri = Plans.Uri(ws.Write("Cache.cs", text));
+
+        var plan = ExtractInterface.Execute(uri, text, 1, text.IndexOf("Items"), ws.Root, null, new CsharpConventions());
+
+        Assert.Equal("using System.Collections.Generic;\n\npublic interface ICache<T> where T : class\n{\n    IList<T> Items { get; }\n}\n",
+            Plans.CreatedFile(plan).Text);
+        Assert.Contains("public class Cache<T>(int size) : ICache<T> where T : class\n", Plans.Apply(plan, uri, text));
+    }
+
     [Theory]
     [InlineData("class Widget { public void Run() { }", "noSyntaxErrors")]
     [InlineData("class Widget { public void Run() { } }\nstruct Point { }", "insideClass")]

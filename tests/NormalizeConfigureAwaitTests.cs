@@ -33,6 +33,7 @@ public class NormalizeConfigureAwaitTests
     [Theory]
     [InlineData("class A { async Task Run() { await LoadAsync(); }", "noSyntaxErrors")]
     [InlineData("using Microsoft.AspNetCore.Components;\nclass A { async Task Run() { await LoadAsync(); } }", "notAUiComponent")]
+    [InlineData("namespace App\n{\n    using System.Windows;\n    class A { async Task Run() { await LoadAsync(); } }\n}", "notAUiComponent")]
     [InlineData("class A { void Run() { Load(); } }", "hasWork")]
     [InlineData("class A { async Task Run() { await LoadAsync().ConfigureAwait(true); await Task.Yield(); } }", "hasWork")]
     public void Refuses(string text, string failedPrecondition)

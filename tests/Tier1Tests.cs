@@ -19,7 +19,7 @@ public class DeclarationIndexTests
                 public enum Status { Open }
             }
             """);
-        ws.Write("App/Users.cs", "namespace App.Users;\npublic partial class OrderRepository { }\npublic record UserRepository : IRepository<User>;\npublic interface IUserRepository : IRepository<User> { }");
+        ws.Write("App/Users.cs", "namespace App.Users;\npublic partial class OrderRepository { }\npublic record UserRepository : IRepository<User>;\npublic record struct UserKey(int Id) : IRepository<User>;\npublic interface IUserRepository : IRepository<User> { }");
         foreach (var skipped in new[] { "obj/Gen.cs", "bin/Out.cs", "Data/Migrations/Init.cs", "App/View.g.cs", "App/Form.Designer.cs" })
             ws.Write(skipped, "class Skipped : IRepository<Order> { }");
 
@@ -29,8 +29,8 @@ public class DeclarationIndexTests
         Assert.Equal(["App.Orders", "App.Users"], index.Find("OrderRepository").Select(d => d.Namespace).Order());
         Assert.Equal(TypeKind.Other, Assert.Single(index.Find("Status")).Kind);
         Assert.Equal("App.Orders", Assert.Single(index.Find("Cache")).Namespace);
-        Assert.Equal(["OrderRepository", "UserRepository"], index.Implementations("IRepository<T>").Select(d => d.Name).Order());
-        Assert.Equal(7, index.All().Count());
+        Assert.Equal(["OrderRepository", "UserKey", "UserRepository"], index.Implementations("IRepository<T>").Select(d => d.Name).Order());
+        Assert.Equal(8, index.All().Count());
         Assert.Empty(index.Find("Skipped"));
     }
 }

@@ -59,10 +59,11 @@ public static class MetricsScanner
                     functions.Add(Measure(l.Identifier, l, body, l.ParameterList.Parameters.Count));
                     break;
                 case AccessorDeclarationSyntax a when BodyOf(a.Body, a.ExpressionBody) is { } body:
-                    // Set and init accessors take the implicit value parameter, so they report one
-                    // parameter. Other accessors report none.
+                    // Set, init, add and remove accessors take the implicit value parameter, so they
+                    // report one parameter. Get accessors report none.
                     functions.Add(Measure(a.Keyword, a, body,
-                        a.Keyword.IsKind(SyntaxKind.SetKeyword) || a.Keyword.IsKind(SyntaxKind.InitKeyword) ? 1 : 0,
+                        a.Keyword.IsKind(SyntaxKind.SetKeyword) || a.Keyword.IsKind(SyntaxKind.InitKeyword)
+                            || a.Keyword.IsKind(SyntaxKind.AddKeyword) || a.Keyword.IsKind(SyntaxKind.RemoveKeyword) ? 1 : 0,
                         PropertyNameOf(a) + "." + a.Keyword.Text));
                     break;
                 // An expression-bodied property is its getter: `public int X => …`
@@ -148,7 +149,7 @@ public static class MetricsScanner
     private static string? ContainerOf(SyntaxNode declaration)
     {
         // The nearest owner wins. A local function inside a method reports the method, and an
-        // accessor reports its property.
+        // accessor reports its property, indexer or event.
         for (var node = declaration.Parent; node is not null; node = node.Parent)
         {
             switch (node)
@@ -157,6 +158,8 @@ public static class MetricsScanner
                 case MethodDeclarationSyntax m: return m.Identifier.Text;
                 case ConstructorDeclarationSyntax c: return c.Identifier.Text;
                 case PropertyDeclarationSyntax p: return p.Identifier.Text;
+                case IndexerDeclarationSyntax: return "this[]";
+                case EventDeclarationSyntax e: return e.Identifier.Text;
                 case BaseTypeDeclarationSyntax t: return t.Identifier.Text;
             }
         }

@@ -153,7 +153,7 @@ public static class CloneControllerVersion
                 match => char.IsLower(match.Value[0]) ? toToken.ToLowerInvariant() : toToken,
                 RegexOptions.IgnoreCase);
             if (!string.Equals(current, converted, StringComparison.Ordinal))
-                edits.Add((literal.SpanStart, literal.Span.End, "\"" + converted + "\""));
+                edits.Add((literal.SpanStart, literal.Span.End, SymbolDisplay.FormatLiteral(converted, quote: true)));
         }
 
         // Identifiers that *themselves* embed the version and belong to the controller's API

@@ -151,18 +151,24 @@ public static class ExtractInterface
     {
         string eol = style.Eol;
         string indent = style.Indent;
-        bool fileScoped = config.NamespaceStyle == "fileScoped";
-        // With file-scoped namespaces, the type sits at column zero and members get one indent.
-        // With block namespaces, each gets one more level.
+        bool fileScoped = config.NamespaceStyle == "fileScoped" || namespaceName.Length == 0;
+        // With file-scoped namespaces, or none, the type sits at column zero and members get one
+        // indent. With block namespaces, each gets one more level.
         string memberIndent = fileScoped ? indent : indent + indent;
         string typeIndent = fileScoped ? string.Empty : indent;
 
         var sb = new StringBuilder();
         sb.Append(header);
 
+        // The class file's usings come along, so the copied signatures name the same types.
+        var usings = ((CompilationUnitSyntax)cls.SyntaxTree.GetRoot()).Usings
+            .Concat(cls.Ancestors().OfType<BaseNamespaceDeclarationSyntax>().Reverse().SelectMany(n => n.Usings)).ToList();
+        foreach (var u in usings) sb.Append(u.ToString()).Append(eol);
+        if (usings.Count > 0) sb.Append(eol);
+
         if (fileScoped)
         {
-            sb.Append("namespace ").Append(namespaceName).Append(';').Append(eol).Append(eol);
+            if (namespaceName.Length > 0) sb.Append("namespace ").Append(namespaceName).Append(';').Append(eol).Append(eol);
         }
         else
         {
@@ -176,7 +182,8 @@ public static class ExtractInterface
         if (classDoc is not null)
             foreach (var line in classDoc) sb.Append(typeIndent).Append(line).Append(eol);
 
-        sb.Append(typeIndent).Append("public interface ").Append(interfaceName).Append(eol);
+        sb.Append(typeIndent).Append("public interface ").Append(interfaceName).Append(cls.TypeParameterList?.ToString())
+            .Append(string.Concat(cls.ConstraintClauses.Select(c => " " + c))).Append(eol);
         sb.Append(typeIndent).Append('{').Append(eol);
 
         for (int i = 0; i < members.Count; i++)
@@ -200,7 +207,7 @@ public static class ExtractInterface
     /// <summary>
     /// Body-less signature text. A method keeps its return type, name, type parameters,
     /// parameters and constraints; a property keeps its type, name and the accessors
-    /// that are neither private nor protected.
+    /// that are neither private, protected nor internal.
     /// </summary>
     private static string SignatureOf(MemberDeclarationSyntax member)
     {
@@ -220,11 +227,12 @@ public static class ExtractInterface
                 }
             case PropertyDeclarationSyntax p:
                 {
-                    // Private and protected accessors are left out, so a property with a private
-                    // setter becomes get-only. An expression-bodied property, which has no
+                    // Private, protected and internal accessors are left out, so a property with a
+                    // private setter becomes get-only. An expression-bodied property, which has no
                     // accessor list, becomes get-only.
                     var accessors = p.AccessorList?.Accessors
-                        .Where(a => !a.Modifiers.Any(SyntaxKind.PrivateKeyword) && !a.Modifiers.Any(SyntaxKind.ProtectedKeyword))
+                        .Where(a => !a.Modifiers.Any(SyntaxKind.PrivateKeyword) && !a.Modifiers.Any(SyntaxKind.ProtectedKeyword)
+                            && !a.Modifiers.Any(SyntaxKind.InternalKeyword))
                         .Select(a => a.Keyword.Text + ";")
                         ?? (p.ExpressionBody is not null ? new[] { "get;" } : Enumerable.Empty<string>());
                     return $"{p.Type} {p.Identifier.Text} {{ {string.Join(" ", accessors)} }}";
@@ -236,8 +244,9 @@ public static class ExtractInterface
 
     /// <summary>
     /// One edit on the class's own file: add the base type by writing `, IFoo` right
-    /// after its last one, or `: IFoo` after the type-parameter list (or the name) when
-    /// there is no base list at all.
+    /// after its last one, or `: IFoo` after the primary constructor's parameters, the
+    /// type-parameter list or the name when there is no base list at all. A generic class
+    /// implements the interface with its own type parameters, as `IFoo<T>`.
     /// </summary>
     private static EditOp BaseListEdit(ClassDeclarationSyntax cls, string interfaceName, string uri)
     {
@@ -251,20 +260,20 @@ public static class ExtractInterface
                 Op = "replace",
                 Uri = uri,
                 Span = new Span(last.Span.End, last.Span.End),
-                Text = ", " + interfaceName,
+                Text = ", " + interfaceName + cls.TypeParameterList,
                 Reason = $"declare that the class implements {interfaceName}"
             };
         }
 
-        // With no base list, the text goes after the type-parameter list so that "Foo<T> : IFoo"
-        // stays valid. Without type parameters it goes after the name.
-        int insertAt = cls.TypeParameterList?.Span.End ?? cls.Identifier.Span.End;
+        // With no base list, the text goes after the primary constructor's parameters, else after
+        // the type-parameter list so that "Foo<T> : IFoo<T>" stays valid, else after the name.
+        int insertAt = cls.ParameterList?.Span.End ?? cls.TypeParameterList?.Span.End ?? cls.Identifier.Span.End;
         return new EditOp
         {
             Op = "replace",
             Uri = uri,
             Span = new Span(insertAt, insertAt),
-            Text = " : " + interfaceName,
+            Text = " : " + interfaceName + cls.TypeParameterList,
             Reason = $"declare that the class implements {interfaceName}"
         };
     }
@@ -285,7 +294,7 @@ public static class ExtractInterface
         {
             string neighbourText;
             try { neighbourText = File.ReadAllText(neighbour); }
-            catch (IOException) { continue; }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { continue; }
 
             // The root's leading trivia is everything before the first token: the comment block at
             // the top of the file.

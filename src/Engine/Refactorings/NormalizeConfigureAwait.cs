@@ -40,9 +40,9 @@ public static class NormalizeConfigureAwait
         if (!parsed) return Refuse(uri, preconditions, warnings, snapshot);
 
         // Matching is by prefix with ordinal comparison, so "System.Windows" also covers
-        // "System.Windows.Forms" and any sub-namespace. Only usings in this file are checked, so
-        // global usings elsewhere are not seen.
-        var uiUsing = root.Usings
+        // "System.Windows.Forms" and any sub-namespace. Only usings in this file, at its top or
+        // inside its namespaces, are checked, so global usings elsewhere are not seen.
+        var uiUsing = root.Usings.Concat(root.DescendantNodes().OfType<BaseNamespaceDeclarationSyntax>().SelectMany(n => n.Usings))
             .Select(u => u.Name?.ToString())
             .FirstOrDefault(n => n != null && UiFrameworkMarkers.Any(m => n.StartsWith(m, StringComparison.Ordinal)));
 
@@ -84,8 +84,9 @@ public static class NormalizeConfigureAwait
         }).ToList();
 
         var newText = ApplyOps(text, ops);
-        var expected = root.ReplaceNodes(awaits, (original, _) =>
-            original.WithExpression(SyntaxFactory.ParseExpression($"{original.Expression}.ConfigureAwait(false)", consumeFullText: true)))
+        // The rewritten node carries the edits of awaits nested in its operand.
+        var expected = root.ReplaceNodes(awaits, (_, rewritten) =>
+            rewritten.WithExpression(SyntaxFactory.ParseExpression($"{rewritten.Expression}.ConfigureAwait(false)", consumeFullText: true)))
             .ToFullString();
         // The splice result must equal a real Roslyn node replacement character for character; any
         // mismatch means an offset was wrong, so the plan is refused rather than shipped.

@@ -32,7 +32,7 @@ public sealed class DeclarationIndex
             {
                 text = File.ReadAllText(file);
             }
-            catch (IOException)
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
                 // An unreadable file is skipped silently, so FileCount counts enumerated files,
                 // not indexed ones.
@@ -53,7 +53,7 @@ public sealed class DeclarationIndex
                     SyntaxKind.ClassDeclaration => TypeKind.Class,
                     SyntaxKind.InterfaceDeclaration => TypeKind.Interface,
                     SyntaxKind.StructDeclaration => TypeKind.Struct,
-                    SyntaxKind.RecordDeclaration => TypeKind.Record,
+                    SyntaxKind.RecordDeclaration or SyntaxKind.RecordStructDeclaration => TypeKind.Record,
                     _ => TypeKind.Other,
                 };
                 var record = new TypeDeclarationRecord(name, ns, filePath, kind, BaseTypeNames(type));

@@ -29,7 +29,7 @@ public sealed class DiRegistrationSites
             {
                 text = File.ReadAllText(file);
             }
-            catch (IOException)
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
                 continue;
             }
