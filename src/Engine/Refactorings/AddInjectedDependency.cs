@@ -43,13 +43,13 @@ public static class AddInjectedDependency
         var root = (CompilationUnitSyntax)tree.GetRoot();
         // This is true only when the parse reports no error-severity diagnostics. Every offset
         // computed later depends on that parse being sound.
-        var errors = !tree.GetDiagnostics().Any(d => d.Severity == DiagnosticSeverity.Error);
+        var parsed = !tree.GetDiagnostics().Any(d => d.Severity == DiagnosticSeverity.Error);
         preconditions.Add(new PreconditionResult("noSyntaxErrors",
-            "The file parses without syntax errors", errors,
-            errors ? null
+            "The file parses without syntax errors", parsed,
+            parsed ? null
                 : "The file has syntax errors, so every offset here would be a guess. Fix them first.",
             null));
-        if (!errors)
+        if (!parsed)
         {
             return Refuse(uri, preconditions, warnings, snapshot);
         }

@@ -131,9 +131,9 @@ public static class CloneControllerVersion
             // by IsPartOfNamespaceOrUsingName below, so no two edits overlap.
             if (name.Parent is not (BaseNamespaceDeclarationSyntax or UsingDirectiveSyntax))
                 continue;
-            var text1 = name.ToString();
-            if (ContainsSegment(text1, fromToken))
-                edits.Add((name.SpanStart, name.Span.End, ReplaceSegment(text1, fromToken, toToken)));
+            var nameText = name.ToString();
+            if (ContainsSegment(nameText, fromToken))
+                edits.Add((name.SpanStart, name.Span.End, ReplaceSegment(nameText, fromToken, toToken)));
         }
 
         // String-literal paths — `[ExportAttribute("api/V1/DocumentTypes")]` and friends —

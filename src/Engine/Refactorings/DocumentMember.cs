@@ -20,9 +20,9 @@ public static class DocumentMember
         var tree = CSharpSyntaxTree.ParseText(text);
         var root = (CompilationUnitSyntax)tree.GetRoot();
         // True when the parse produced no error diagnostics; the precondition passes on true.
-        var errors = !tree.GetDiagnostics().Any(d => d.Severity == DiagnosticSeverity.Error);
-        preconditions.Add(new PreconditionResult("noSyntaxErrors", "The file parses without syntax errors", errors, errors ? null : "The file has syntax errors, so every offset here would be a guess. Fix them first."));
-        if (!errors) return Refuse(uri, preconditions, warnings, snapshot);
+        var parsed = !tree.GetDiagnostics().Any(d => d.Severity == DiagnosticSeverity.Error);
+        preconditions.Add(new PreconditionResult("noSyntaxErrors", "The file parses without syntax errors", parsed, parsed ? null : "The file has syntax errors, so every offset here would be a guess. Fix them first."));
+        if (!parsed) return Refuse(uri, preconditions, warnings, snapshot);
 
         var member = root.DescendantNodes().OfType<MemberDeclarationSyntax>()
             .Where(m => m is MethodDeclarationSyntax or PropertyDeclarationSyntax or ConstructorDeclarationSyntax)
@@ -93,13 +93,13 @@ public static class DocumentMember
                 // An interface file that cannot be read is skipped, and the search moves on to the
                 // next candidate.
                 try { source = File.ReadAllText(iface.FilePath); } catch (IOException) { continue; }
-                var tryTree = CSharpSyntaxTree.ParseText(source);
-                var ifaceRoot = (CompilationUnitSyntax)tryTree.GetRoot();
-                var member_ = ifaceRoot.DescendantNodes().OfType<MemberDeclarationSyntax>()
+                var interfaceTree = CSharpSyntaxTree.ParseText(source);
+                var ifaceRoot = (CompilationUnitSyntax)interfaceTree.GetRoot();
+                var interfaceMember = ifaceRoot.DescendantNodes().OfType<MemberDeclarationSyntax>()
                     .FirstOrDefault(m => MemberName(m) == name);
-                if (member_ is null) continue;
+                if (interfaceMember is null) continue;
 
-                foreach (var trivia in member_.GetLeadingTrivia())
+                foreach (var trivia in interfaceMember.GetLeadingTrivia())
                 {
                     if (!trivia.IsKind(SyntaxKind.SingleLineDocumentationCommentTrivia) &&
                         !trivia.IsKind(SyntaxKind.MultiLineDocumentationCommentTrivia)) continue;
