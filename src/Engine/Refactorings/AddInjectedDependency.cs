@@ -78,9 +78,9 @@ public static class AddInjectedDependency
             constructors.Count == 1,
             constructors.Count switch
             {
-                0 => $"{cls!.Identifier.Text} has no constructor to add a parameter to.",
+                0 => $"{cls.Identifier.Text} has no constructor to add a parameter to.",
                 1 => null,
-                _ => $"{cls!.Identifier.Text} has {constructors.Count} constructors; which one should take "
+                _ => $"{cls.Identifier.Text} has {constructors.Count} constructors; which one should take "
                    + "the dependency is a decision, not a default."
             },
             null));
@@ -100,7 +100,7 @@ public static class AddInjectedDependency
         preconditions.Add(new PreconditionResult("notAlreadyInjected",
             serviceType + " is not already injected", !existing,
             existing
-                ? $"{cls!.Identifier.Text} already has a field of type {serviceType}; use it instead of adding a second."
+                ? $"{cls.Identifier.Text} already has a field of type {serviceType}; use it instead of adding a second."
                 : null,
             null));
         if (existing)
@@ -110,10 +110,10 @@ public static class AddInjectedDependency
 
         // A type that something constructs by hand is a different problem this cannot fix with a field.
         var constructions = root.DescendantNodes().OfType<ObjectCreationExpressionSyntax>()
-            .Where(o => o.Type.ToString() == cls!.Identifier.Text)
+            .Where(o => o.Type.ToString() == cls.Identifier.Text)
             .ToList();
         preconditions.Add(new PreconditionResult("noManualConstruction",
-            "Nothing in this file constructs " + cls!.Identifier.Text + " by hand",
+            "Nothing in this file constructs " + cls.Identifier.Text + " by hand",
             constructions.Count == 0,
             constructions.Count == 0 ? null
                 : $"{constructions.Count} call site(s) construct {cls.Identifier.Text} directly. Adding "
@@ -136,7 +136,7 @@ public static class AddInjectedDependency
         if (!string.IsNullOrWhiteSpace(serviceNamespace))
         {
             // No edit is added when the helper returns null.
-            var use = UsingInserter.Insert(root, text, serviceNamespace!, eol, uri);
+            var use = UsingInserter.Insert(root, text, serviceNamespace, eol, uri);
             if (use is not null)
             {
                 ops.Add(use);
@@ -154,7 +154,7 @@ public static class AddInjectedDependency
         // When no documentation is supplied, the text falls back to something like "The order
         // repository." The same text is used for both the field summary and the <param> tag.
         string doc = string.IsNullOrWhiteSpace(documentation)
-            ? "The " + Humanise(serviceType.Split('<')[0].Split('.')[^1]) + "." : documentation!;
+            ? "The " + Humanise(serviceType.Split('<')[0].Split('.')[^1]) + "." : documentation;
 
         var fieldText = new StringBuilder();
         // The field text starts with eol because the insertion point sits before the existing line

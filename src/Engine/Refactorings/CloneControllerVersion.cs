@@ -193,7 +193,7 @@ public static class CloneControllerVersion
     /// <summary>True if a `using`, namespace declaration or a qualifier of one is this identifier.</summary>
     private static bool IsPartOfNamespaceOrUsingName(SyntaxNode node)
     {
-        for (var current = (SyntaxNode?)node; current is not null; current = current.Parent)
+        for (SyntaxNode? current = node; current is not null; current = current.Parent)
         {
             // The walk climbs only through NameSyntax parents. Any other parent ends it with
             // false, so an identifier in a method body is never treated as part of a using.

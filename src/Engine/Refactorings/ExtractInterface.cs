@@ -59,7 +59,7 @@ public static class ExtractInterface
         // IWidget. A requested name is used trimmed, as given.
         string interfaceName = string.IsNullOrWhiteSpace(requestedName)
             ? "I" + cls.Identifier.Text
-            : requestedName!.Trim();
+            : requestedName.Trim();
 
         // Carry over only what an interface can declare: public instance methods and
         // properties. Nothing private, nothing static, nothing overriding.
@@ -254,7 +254,7 @@ public static class ExtractInterface
         // clauses or the body further on stay untouched.
         if (cls.BaseList is { Types.Count: > 0 } baseList)
         {
-            var last = cls.BaseList!.Types.Last();
+            var last = baseList.Types.Last();
             return new EditOp
             {
                 Op = "replace",

@@ -182,7 +182,7 @@ public static class RegisterInDi
         // The implementer's namespace, and the interface's namespace if the file uses
         // one — both are needed in the registration file and neither is guaranteed to
         // already be there.
-        foreach (var ns in NamespacesToImport(root, cls!, serviceType, implementationType))
+        foreach (var ns in NamespacesToImport(root, cls, serviceType, implementationType))
         {
             var add = UsingInserter.Insert(methodRoot, fileText, ns, nl, fileUri);
             // Insert returns null when nothing needs adding, and no edit is emitted in that case.

@@ -47,7 +47,6 @@ public sealed class DeclarationIndex
             {
                 string name = type.Identifier.Text;
                 string ns = NamespaceOf(type);
-                string filePath = file;
                 var kind = type.Kind() switch
                 {
                     SyntaxKind.ClassDeclaration => TypeKind.Class,
@@ -56,7 +55,7 @@ public sealed class DeclarationIndex
                     SyntaxKind.RecordDeclaration or SyntaxKind.RecordStructDeclaration => TypeKind.Record,
                     _ => TypeKind.Other,
                 };
-                var record = new TypeDeclarationRecord(name, ns, filePath, kind, BaseTypeNames(type));
+                var record = new TypeDeclarationRecord(name, ns, file, kind, BaseTypeNames(type));
                 // The add factory runs without the lock, but the new list is not yet shared. The
                 // update path must lock because another thread may be enumerating or appending to
                 // the same list.
